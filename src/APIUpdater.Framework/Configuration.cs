@@ -57,7 +57,6 @@ namespace APIUpdater.Framework.Configuration
 
 	public static class ConfigurationExtensions
 	{
-
 		public static IEnumerable<RenameRule> RulesIn(INamespaceOrTypeSymbol container)
 		{
 			foreach (var member in container.GetMembers().Where(m => m is INamespaceSymbol || m.DeclaredAccessibility == Accessibility.Public))
