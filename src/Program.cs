@@ -70,7 +70,11 @@ namespace ScriptUpdater
 			{
 				// The response file is parsed before the logger is created, so parse time is
 				// measured on its own.
-				var responseFile = Profile(() => CompilerResponseFileParser.Parse(new StreamReader(args[ResponseFileArgumentIndex].Unquote())), out var responseFileParseTime);
+				var responseFile = Profile(() =>
+				{
+					using (var reader = new StreamReader(args[ResponseFileArgumentIndex].Unquote()))
+						return CompilerResponseFileParser.Parse(reader);
+				}, out var responseFileParseTime);
 				var logger = Utils.ConsoleListenerWithLogLevelFromEnvironmentVarFor("Script Updater", args[OutputMessageFilePath], LogLevel.Info);
 				var configProvider = Profile(() => ConfigurationProviderFor(responseFile, new Regex(args[ConfigurationSourcesFilterArgumentIndex].Unquote(), RegexOptions.Compiled), logger), out var collectConfigTime);
 				using (var updater = new CSharpUpdater.CSharpUpdater(configProvider, false, logger))

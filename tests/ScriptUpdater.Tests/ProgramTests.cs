@@ -91,6 +91,7 @@ namespace ScriptUpdater.Tests
 			var copy = Directory.GetFiles(folder, "*_Script.cs").Single();
 			Assert.Equal(source.Replace("Entity", "Actor").Replace("Walk(1)", "Move(1)").Replace("OldSpeed", "Speed"), File.ReadAllText(copy));
 			Assert.Equal($"{copy} => {Path.Combine(folder, "Script.cs")}", File.ReadAllText(Path.Combine(folder, "updates.txt")));
+			File.Open(Path.Combine(folder, "test.rsp"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 		}
 
 		[Fact]
