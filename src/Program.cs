@@ -32,7 +32,7 @@ namespace ScriptUpdater
 		private const byte OutputPathArgumentIndex = 1;
 		private const byte ConfigurationSourcesFilterArgumentIndex = 2;
 		private const byte ResponseFileArgumentIndex = 3;
-		private const byte OutputMessageFilePath = 4;
+		private const byte OutputMessageFilePathArgumentIndex = 4;
 		private const byte LastValidArgumentIndex = 5;
 
 		/// <summary>
@@ -75,7 +75,7 @@ namespace ScriptUpdater
 					using (var reader = new StreamReader(args[ResponseFileArgumentIndex].Unquote()))
 						return CompilerResponseFileParser.Parse(reader);
 				}, out var responseFileParseTime);
-				var logger = Utils.ConsoleListenerWithLogLevelFromEnvironmentVarFor("Script Updater", args[OutputMessageFilePath], LogLevel.Info);
+				var logger = Utils.ConsoleListenerWithLogLevelFromEnvironmentVarFor("Script Updater", args[OutputMessageFilePathArgumentIndex], LogLevel.Info);
 				var configProvider = Profile(() => ConfigurationProviderFor(responseFile, new Regex(args[ConfigurationSourcesFilterArgumentIndex].Unquote(), RegexOptions.Compiled), logger), out var collectConfigTime);
 				using (var updater = new CSharpUpdater.CSharpUpdater(configProvider, false, logger))
 				{
