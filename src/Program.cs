@@ -33,7 +33,7 @@ namespace ScriptUpdater
 		private const byte ConfigurationSourcesFilterArgumentIndex = 2;
 		private const byte ResponseFileArgumentIndex = 3;
 		private const byte OutputMessageFilePathArgumentIndex = 4;
-		private const byte LastValidArgumentIndex = 5;
+		private const byte ExpectedArgumentCount = 5;
 
 		/// <summary>
 		/// The elapsed time is set only if toProfile returns; an exception propagates with no
@@ -58,9 +58,7 @@ namespace ScriptUpdater
 				return ReturnValues.Success;
 			}
 
-			// LastValidArgumentIndex (5) is used as the required argument count, covering indices
-			// 0 to 4.
-			if (args.Length < LastValidArgumentIndex)
+			if (args.Length < ExpectedArgumentCount)
 			{
 				Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected 5 (unity editor path, output path, configuration sources regex filter and response file path ) got {0} ({1})", args.Length, string.Join(",", args));
 				return ReturnValues.InvalidCommandLineArguments;
