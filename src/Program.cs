@@ -77,8 +77,7 @@ namespace ScriptUpdater
 				var configProvider = Profile(() => ConfigurationProviderFor(responseFile, new Regex(args[ConfigurationSourcesFilterArgumentIndex].Unquote(), RegexOptions.Compiled), logger), out var collectConfigTime);
 				using (var updater = new CSharpUpdater.CSharpUpdater(configProvider, false, logger))
 				{
-					var outputPath = args[OutputPathArgumentIndex].Unquote();
-					return UpdateLanguage(updater, responseFile, args[UnityDataPathArgumentIndex].Unquote(), outputPath, responseFileParseTime, collectConfigTime);
+					return UpdateLanguage(updater, responseFile, args[UnityDataPathArgumentIndex].Unquote(), args[OutputPathArgumentIndex].Unquote(), responseFileParseTime, collectConfigTime);
 				}
 			}
 			catch (Exception e)
@@ -137,7 +136,6 @@ namespace ScriptUpdater
 		{
 			var stopwatch = new Stopwatch();
 			stopwatch.Start();
-			var references = responseFile.References;
 
 			var assemblyDefinitionSymbols = new Dictionary<string, string>();
 			// This passes the response file's unsafe setting to the updater as an assembly
@@ -145,7 +143,7 @@ namespace ScriptUpdater
 			if (responseFile.Unsafe)
 				assemblyDefinitionSymbols["unsafe"] = "+";
 
-			var output = updater.Update(responseFile.SourceFiles.Select(SourceFile.For).ToArray(), new UpdaterParameters(responseFile.OutputAssemblyPath, responseFile.Defines, references, assemblyDefinitionSymbols));
+			var output = updater.Update(responseFile.SourceFiles.Select(SourceFile.For).ToArray(), new UpdaterParameters(responseFile.OutputAssemblyPath, responseFile.Defines, responseFile.References, assemblyDefinitionSymbols));
 			stopwatch.Stop();
 
 			var result = SaveUpdatedSourcesAndReportTiming(output, outputPath, responseFile.OutputAssemblyPath, stopwatch.ElapsedMilliseconds, responseFileParseTime, collectConfigTime, updater.VisitedSourcesCount, responseFile.SourceFiles.Count());
